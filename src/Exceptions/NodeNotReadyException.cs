@@ -4,10 +4,11 @@ using System.Runtime.Serialization;
 namespace IxveRo.Exceptions
 {
     /// <summary>
-    /// Raised when a member is used before _Ready has resolved the indices it depends on.
+    /// Raised when a member is used before _Ready has resolved the indices it depends on, or a
+    /// node is used before its own setup in `_Ready` has run.
     /// </summary>
     [Serializable]
-    public class NodeNotReadyException : Exception
+    public class NodeNotReadyException : NotReadyException
     {
         /// <summary>
         /// The parameterless form supplies a default message, so throw sites can stay bare.

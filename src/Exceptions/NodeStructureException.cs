@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace IxveRo.Exceptions;
 
@@ -6,6 +7,7 @@ namespace IxveRo.Exceptions;
 /// Base type for scene-tree shape errors, so callers can catch every structure failure with one
 /// handler.
 /// </summary>
+[Serializable]
 public class NodeStructureException : Exception
 {
     public NodeStructureException()
@@ -17,6 +19,14 @@ public class NodeStructureException : Exception
     }
 
     public NodeStructureException(string message, Exception innerException) : base(message, innerException)
+    {
+    }
+
+    /// <summary>
+    /// This constructor supports the legacy serialization pattern that goes with
+    /// [Serializable].
+    /// </summary>
+    protected NodeStructureException(SerializationInfo info, StreamingContext context) : base(info, context)
     {
     }
 }

@@ -1,10 +1,12 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace IxveRo.Exceptions;
 
 /// <summary>
 /// Derives from InvalidOperationException, so existing handlers for that type also catch these.
 /// </summary>
+[Serializable]
 public class NotReadyException : InvalidOperationException
 {
     public NotReadyException()
@@ -20,24 +22,9 @@ public class NotReadyException : InvalidOperationException
         : base(message, inner)
     {
     }
-}
 
-/// <summary>
-/// Variant for a node used before its own setup in `_Ready` has run.
-/// </summary>
-public class NodeNotReadyException : NotReadyException
-{
-    public NodeNotReadyException()
-    {
-    }
-
-    public NodeNotReadyException(string message)
-        : base(message)
-    {
-    }
-
-    public NodeNotReadyException(string message, Exception inner)
-        : base(message, inner)
+    protected NotReadyException(SerializationInfo info, StreamingContext context)
+        : base(info, context)
     {
     }
 }
