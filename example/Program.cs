@@ -1,0 +1,4 @@
+using Godot;
+
+var tree = new SceneTree();
+tree.Step();

@@ -1,0 +1,163 @@
+// Stand-in for the Godot 4 engine API, written for this project; not Godot's code.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using Godot.NativeInterop;
+
+namespace Godot
+{
+    public sealed class StringName : IEquatable<StringName>
+    {
+        private readonly string _name;
+        public StringName() : this("") { }
+        public StringName(string name) { _name = name ?? ""; }
+        public bool IsEmpty => _name.Length == 0;
+        public static implicit operator StringName(string s) => new(s);
+        public static implicit operator string(StringName? s) => s?._name;
+        public static bool operator ==(StringName? a, StringName? b) => a?._name == b?._name;
+        public static bool operator !=(StringName? a, StringName? b) => !(a == b);
+        public static bool operator ==(in godot_string_name a, StringName? b) => a.Name == b;
+        public static bool operator !=(in godot_string_name a, StringName? b) => !(a == b);
+        public bool Equals(StringName? o) => this == o;
+        public override bool Equals(object? o) => o is StringName s && this == s;
+        public override int GetHashCode() => _name.GetHashCode();
+        public override string ToString() => _name;
+    }
+
+    public sealed class NodePath
+    {
+        private readonly string _path;
+        public NodePath(string path) { _path = path ?? ""; }
+        public static implicit operator NodePath(string s) => new(s);
+        public override string ToString() => _path;
+    }
+
+    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+    public sealed class ExportAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Delegate)]
+    public sealed class SignalAttribute : Attribute { }
+
+    public enum Error { Ok, Failed }
+    public enum HorizontalAlignment { Left, Center, Right, Fill }
+    public enum PropertyHint { None }
+    [Flags] public enum PropertyUsageFlags { None }
+    [Flags] public enum MethodFlags { Normal = 1 }
+
+    /// <summary>A value of any type the scripts hand to the engine; it holds the value as it is.</summary>
+    public readonly struct Variant
+    {
+        public enum Type { Nil, Bool, Int, Float, String, Vector2, Vector2I }
+
+        internal readonly object? Obj;
+        internal Variant(object? obj) { Obj = obj; }
+
+        public static Variant From<T>(T value) => new(value);
+        public static Variant CreateFrom<T>(T value) => new(value);
+        public T As<T>() => (T)ConvertTo(Obj, typeof(T))!;
+        public Collections.Array<T> AsGodotArray<T>() => As<Collections.Array<T>>();
+        public T[] AsGodotObjectArray<T>() where T : GodotObject => As<T[]>();
+        public override string ToString() => Obj?.ToString() ?? "<null>";
+
+        /// <summary>Converts a held value to the asked type: numbers, enums and names convert, another object gives null.</summary>
+        internal static object? ConvertTo(object? o, System.Type type)
+        {
+            if (o is null) return type.IsValueType && Nullable.GetUnderlyingType(type) == null ? Activator.CreateInstance(type) : null;
+            if (type.IsInstanceOfType(o)) return o;
+            var t = Nullable.GetUnderlyingType(type) ?? type;
+            if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(o));
+            if (t == typeof(StringName)) return new StringName(o.ToString()!);
+            if (t == typeof(string)) return o.ToString();
+            if (t.IsPrimitive && o is IConvertible) return Convert.ChangeType(o, t);
+            return t.IsValueType ? Activator.CreateInstance(t) : null;
+        }
+
+        public static implicit operator Variant(bool v) => new(v);
+        public static implicit operator Variant(int v) => new(v);
+        public static implicit operator Variant(uint v) => new(v);
+        public static implicit operator Variant(long v) => new(v);
+        public static implicit operator Variant(float v) => new(v);
+        public static implicit operator Variant(double v) => new(v);
+        public static implicit operator Variant(string v) => new(v);
+        public static implicit operator Variant(StringName v) => new(v);
+        public static implicit operator Variant(NodePath v) => new(v);
+        public static implicit operator Variant(Vector2 v) => new(v);
+        public static implicit operator Variant(Vector2I v) => new(v);
+        public static implicit operator Variant(Color v) => new(v);
+        public static implicit operator Variant(GodotObject v) => new(v);
+        public static explicit operator bool(Variant v) => v.As<bool>();
+        public static explicit operator int(Variant v) => v.As<int>();
+        public static explicit operator float(Variant v) => v.As<float>();
+        public static explicit operator double(Variant v) => v.As<double>();
+        public static explicit operator string(Variant v) => v.As<string>();
+    }
+
+    /// <summary>A method of an object by name, or a delegate.</summary>
+    public readonly struct Callable
+    {
+        public GodotObject? Target { get; }
+        public StringName Method { get; }
+        private readonly Delegate? _delegate;
+
+        public Callable(GodotObject target, StringName method) { Target = target; Method = method; _delegate = null; }
+        private Callable(Delegate d) { Target = null; Method = d.Method.Name; _delegate = d; }
+        public static Callable From(Action action) => new(action);
+        public static Callable From<T>(Action<T> action) => new(action);
+
+        public Variant Call(params Variant[] args)
+        {
+            if (_delegate != null)
+            {
+                var parameters = _delegate.Method.GetParameters();
+                return new Variant(_delegate.DynamicInvoke(args.Take(parameters.Length)
+                    .Select((a, i) => Variant.ConvertTo(a.Obj, parameters[i].ParameterType)).ToArray()));
+            }
+            if (Target == null || !Target.InvokeGodotClassMethod(new godot_string_name(Method),
+                    new NativeVariantPtrArgs(args), out var ret))
+                throw new InvalidOperationException($"Method '{Method}' not found on {Target}.");
+            return new Variant(ret.Obj);
+        }
+    }
+
+    public static class ProjectSettings
+    {
+        private static readonly Dictionary<string, Variant> _settings = new()
+        {
+            ["physics/2d/default_gravity"] = 980.0,
+        };
+
+        public static Variant GetSetting(string name, Variant defaultValue = default) =>
+            _settings.TryGetValue(name, out var v) ? v : defaultValue;
+    }
+
+    public static class GD
+    {
+        public static void Print(params object[] what) => Console.WriteLine(string.Concat(what));
+    }
+}
+
+namespace Godot.Collections
+{
+    public class Array<T> : List<T>
+    {
+        public Array() { }
+        public Array(IEnumerable<T> items) : base(items) { }
+    }
+
+    public class Array : List<Variant> { }
+
+    public class Dictionary : IEnumerable<KeyValuePair<Variant, Variant>>
+    {
+        private readonly Dictionary<object, KeyValuePair<Variant, Variant>> _items = new();
+        public int Count => _items.Count;
+        public Variant this[Variant key]
+        {
+            get => _items.TryGetValue(key.Obj!, out var p) ? p.Value : default;
+            set => _items[key.Obj!] = new(key, value);
+        }
+        public void Add(Variant key, Variant value) => this[key] = value;
+        public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _items.Values.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
