@@ -140,7 +140,8 @@ public class AnimationPlayer : AnimationMixer
 /// <summary>
 /// The scenes' blend trees are not written: the host gives this tree a plain table of which
 /// parameter set to which value plays which animation of its AnimationPlayer. Setting a parameter
-/// to the value it holds starts nothing; a one-shot "request" is consumed when it fires.
+/// to the value it holds starts nothing; a one-shot "request" is consumed when it fires. Like the
+/// engine's, the tree takes up what was set when it next processes.
 /// </summary>
 public class AnimationTree : AnimationMixer
 {
@@ -150,6 +151,7 @@ public class AnimationTree : AnimationMixer
     private readonly Dictionary<string, Variant> _parameters = new();
     private readonly List<(string Parameter, Variant Value, StringName Animation)> _table = new();
     private readonly Dictionary<string, Playback> _playing = new();
+    private readonly Dictionary<string, StringName> _starting = new();
 
     /// <summary>Stand-in only: setting the parameter to the value plays the animation.</summary>
     public void AddTableEntry(string parameter, Variant value, StringName animation) =>
@@ -166,23 +168,27 @@ public class AnimationTree : AnimationMixer
         if (!name.EndsWith("/request")) _parameters[name] = value;
         if (!Active) return;
         foreach (var entry in _table.Where(e => e.Parameter == name && Equals(e.Value.Obj, value.Obj)))
-        {
-            var animation = GetNode<AnimationPlayer>(AnimPlayer).GetAnimation(entry.Animation)!;
-            _playing[name] = new Playback(entry.Animation, animation, GetParent()!, 1, false);
-            EmitSignal(SignalName.AnimationStarted, entry.Animation);
-        }
+            _starting[name] = entry.Animation;
     }
 
     internal override Variant GetEngineProperty(string name) =>
         name.StartsWith("parameters/") ? _parameters.GetValueOrDefault(name) : base.GetEngineProperty(name);
 
+    /// <summary>Plays on, then starts what the parameters set since the last frame ask for.</summary>
     internal override void InternalProcess(double delta)
     {
         foreach (var (parameter, playback) in _playing.ToList())
         {
-            if (!playback.Advance(delta)) continue;
+            if (_starting.ContainsKey(parameter) || !playback.Advance(delta)) continue;
             _playing.Remove(parameter);
             EmitSignal(SignalName.AnimationFinished, playback.Name);
+        }
+        foreach (var (parameter, name) in _starting.ToList())
+        {
+            _starting.Remove(parameter);
+            var animation = GetNode<AnimationPlayer>(AnimPlayer).GetAnimation(name)!;
+            _playing[parameter] = new Playback(name, animation, GetParent()!, 1, false);
+            EmitSignal(SignalName.AnimationStarted, name);
         }
     }
 }

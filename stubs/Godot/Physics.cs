@@ -25,7 +25,7 @@ internal readonly record struct Box(float L, float T, float R, float B)
         {
             if (d == 0)
             {
-                if (p <= lo || p >= hi) return null;
+                if (p < lo || p > hi) return null;
                 continue;
             }
             float a = (lo - p) / d, b = (hi - p) / d;
@@ -53,22 +53,25 @@ internal static class PhysicsServer
         var solids = new List<Solid>();
         foreach (var node in tree?.Live() ?? Enumerable.Empty<Node>())
         {
-            if (node is PhysicsBody2D body)
+            if (node is PhysicsBody2D body && (body.CollisionLayer & mask) != 0)
                 solids.AddRange(ShapeBoxes(body).Select(b => new Solid(b, body.CollisionLayer, false, body)));
             if (node is not TileMap { TileSet: { } tileSet } map) continue;
             var half = (Vector2)tileSet.TileSize / 2;
-            for (int layer = 0; layer < map.GetLayersCount(); layer++)
-            foreach (var cell in map.GetUsedCells(layer))
+            for (int p = 0; p < tileSet.GetPhysicsLayersCount(); p++)
             {
-                var data = map.GetCellTileData(layer, cell);
-                var center = map.MapToLocal(cell);
-                for (int p = 0; p < tileSet.GetPhysicsLayersCount(); p++)
+                if ((tileSet.GetPhysicsLayerCollisionLayer(p) & mask) == 0) continue;
+                for (int layer = 0; layer < map.GetLayersCount(); layer++)
+                foreach (var cell in map.GetUsedCells(layer))
+                {
+                    var data = map.GetCellTileData(layer, cell);
+                    var center = map.MapToLocal(cell);
                     if (data?.GetCollisionPolygonsCount(p) > 0)
                         solids.Add(new Solid(Box.Around(map.ToGlobal(center - half), map.ToGlobal(center + half)),
                             tileSet.GetPhysicsLayerCollisionLayer(p), data.IsCollisionPolygonOneWay(p, 0), map));
+                }
             }
         }
-        return solids.Where(s => (s.Layer & mask) != 0).ToList();
+        return solids;
     }
 
     /// <summary>Bodies fall and move, areas compare overlaps, and rays are cast.</summary>
@@ -229,7 +232,7 @@ public class Area2D : CollisionObject2D
     /// <summary>Compares its shapes with the other areas and the solids on its mask.</summary>
     internal void Update()
     {
-        if (!Monitoring) return;
+        if (!Monitoring || CollisionMask == 0) return;
         var boxes = PhysicsServer.ShapeBoxes(this).ToList();
         var previous = _bodies;
         _bodies = PhysicsServer.Solids(GetTree(), CollisionMask).Where(s => boxes.Any(s.Box.Overlaps))

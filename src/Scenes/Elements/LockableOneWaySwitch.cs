@@ -11,11 +11,17 @@ public partial class LockableOneWaySwitch : OneWaySwitch
     [Export] public bool Locked { get; set; }
 
     /// <summary>
-    /// Unlike the base class, this never sets On; it only replays the sound and emits
-    /// InteractedWith.
+    /// While locked, this never sets On; it only replays the sound and emits InteractedWith.
+    /// Unlocked, it acts as the base class.
     /// </summary>
     protected override void OnInteractionInteractedWith()
     {
+        if (!Locked)
+        {
+            base.OnInteractionInteractedWith();
+            return;
+        }
+
         if (_sound == null)
             throw new NodeNotReadyException();
 

@@ -51,6 +51,7 @@ namespace IxveRo.Scenes.SetPieces
                         unfreezeableRigidBody.Unfreeze();
                     }
                 }
+                EmitSignal(SignalName.Crumbled);
             }
         }
 
