@@ -127,8 +127,6 @@ public class AnimationPlayer : AnimationMixer
         EmitSignal(SignalName.AnimationStarted, name);
     }
 
-    public bool IsPlaying() => _playback != null;
-
     internal override void InternalProcess(double delta)
     {
         if (_playback is not { } playback || !playback.Advance(delta)) return;

@@ -14,8 +14,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 Up => new(0, -1);
     public static Vector2 Down => new(0, 1);
     public Vector2 Round() => new(MathF.Round(X), MathF.Round(Y));
-    public Vector2 Abs() => new(MathF.Abs(X), MathF.Abs(Y));
-    public float Length() => MathF.Sqrt(X * X + Y * Y);
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
     public static Vector2 operator -(Vector2 a) => new(-a.X, -a.Y);

@@ -211,7 +211,7 @@ public class Node : GodotObject
         Node? node = this;
         foreach (var part in path.ToString().Split('/', StringSplitOptions.RemoveEmptyEntries))
         {
-            node = part == ".." ? node._parent : part == "." ? node : node._children.FirstOrDefault(c => c.Name == part);
+            node = part == ".." ? node._parent : node._children.FirstOrDefault(c => c.Name == part);
             if (node == null) return null!;
         }
         return (T)(object)node;

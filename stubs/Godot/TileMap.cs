@@ -75,8 +75,6 @@ public class TileData : GodotObject
         list.Add(false);
     }
 
-    /// <summary>The stand-in's physics takes any polygon as the whole tile square, so its points are kept nowhere.</summary>
-    public void SetCollisionPolygonPoints(int layerId, int polygonIndex, Vector2[] polygon) { }
     public void SetCollisionPolygonOneWay(int layerId, int polygonIndex, bool oneWay) => _polygonsOneWay[layerId][polygonIndex] = oneWay;
     public int GetCollisionPolygonsCount(int layerId) => _polygonsOneWay.GetValueOrDefault(layerId)?.Count ?? 0;
     public bool IsCollisionPolygonOneWay(int layerId, int polygonIndex) => _polygonsOneWay[layerId][polygonIndex];

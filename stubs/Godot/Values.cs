@@ -1,8 +1,6 @@
 // Stand-in for the Godot 4 engine API, written for this project; not Godot's code.
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using Godot.NativeInterop;
 
 namespace Godot
@@ -10,7 +8,6 @@ namespace Godot
     public sealed class StringName : IEquatable<StringName>
     {
         private readonly string _name;
-        public StringName() : this("") { }
         public StringName(string name) { _name = name ?? ""; }
         public bool IsEmpty => _name.Length == 0;
         public static implicit operator StringName(string s) => new(s);
@@ -39,7 +36,7 @@ namespace Godot
     [AttributeUsage(AttributeTargets.Delegate)]
     public sealed class SignalAttribute : Attribute { }
 
-    public enum Error { Ok, Failed }
+    public enum Error { Ok }
     public enum HorizontalAlignment { Left, Center, Right, Fill }
     public enum PropertyHint { None }
     [Flags] public enum PropertyUsageFlags { None }
@@ -93,31 +90,18 @@ namespace Godot
         public static explicit operator string(Variant v) => v.As<string>();
     }
 
-    /// <summary>A method of an object by name, or a delegate.</summary>
+    /// <summary>A method of an object by name; it runs through the script's generated method code.</summary>
     public readonly struct Callable
     {
-        public GodotObject? Target { get; }
+        public GodotObject Target { get; }
         public StringName Method { get; }
-        private readonly Delegate? _delegate;
 
-        public Callable(GodotObject target, StringName method) { Target = target; Method = method; _delegate = null; }
-        private Callable(Delegate d) { Target = null; Method = d.Method.Name; _delegate = d; }
-        public static Callable From(Action action) => new(action);
-        public static Callable From<T>(Action<T> action) => new(action);
+        public Callable(GodotObject target, StringName method) { Target = target; Method = method; }
 
-        public Variant Call(params Variant[] args)
-        {
-            if (_delegate != null)
-            {
-                var parameters = _delegate.Method.GetParameters();
-                return new Variant(_delegate.DynamicInvoke(args.Take(parameters.Length)
-                    .Select((a, i) => Variant.ConvertTo(a.Obj, parameters[i].ParameterType)).ToArray()));
-            }
-            if (Target == null || !Target.InvokeGodotClassMethod(new godot_string_name(Method),
-                    new NativeVariantPtrArgs(args), out var ret))
-                throw new InvalidOperationException($"Method '{Method}' not found on {Target}.");
-            return new Variant(ret.Obj);
-        }
+        public Variant Call(params Variant[] args) =>
+            Target.InvokeGodotClassMethod(new godot_string_name(Method), new NativeVariantPtrArgs(args), out var ret)
+                ? new Variant(ret.Obj)
+                : throw new InvalidOperationException($"Method '{Method}' not found on {Target}.");
     }
 
     public static class ProjectSettings
@@ -147,17 +131,13 @@ namespace Godot.Collections
 
     public class Array : List<Variant> { }
 
-    public class Dictionary : IEnumerable<KeyValuePair<Variant, Variant>>
+    public class Dictionary
     {
-        private readonly Dictionary<object, KeyValuePair<Variant, Variant>> _items = new();
-        public int Count => _items.Count;
+        private readonly Dictionary<object, Variant> _items = new();
         public Variant this[Variant key]
         {
-            get => _items.TryGetValue(key.Obj!, out var p) ? p.Value : default;
-            set => _items[key.Obj!] = new(key, value);
+            get => _items.GetValueOrDefault(key.Obj!);
+            set => _items[key.Obj!] = value;
         }
-        public void Add(Variant key, Variant value) => this[key] = value;
-        public IEnumerator<KeyValuePair<Variant, Variant>> GetEnumerator() => _items.Values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }
