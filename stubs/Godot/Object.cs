@@ -223,7 +223,6 @@ public class Node : GodotObject
 
     /// <summary>Runs each frame's engine-side work of the node: timers, animations and the like.</summary>
     internal virtual void InternalProcess(double delta) { }
-    internal virtual void InternalPhysicsProcess(double delta) { }
 
     public override string ToString() => Name.IsEmpty ? GetType().Name : Name;
 }
