@@ -156,8 +156,6 @@ public class PropertyTweener : RefCounted
         float t = _duration <= 0 ? 1 : (float)Math.Min(1, _elapsed / _duration);
         _object.Set(_property, (_initial.Value.Obj, _final.Obj) switch
         {
-            (float a, float b) => a + (b - a) * t,
-            (double a, double b) => a + (b - a) * t,
             (Vector2 a, Vector2 b) => a + (b - a) * t,
             (Color a, Color b) => new Color(a.R + (b.R - a.R) * t, a.G + (b.G - a.G) * t, a.B + (b.B - a.B) * t,
                 a.A + (b.A - a.A) * t),

@@ -23,7 +23,6 @@ public class TileSet : Resource
     {
         Variant.Type.Bool => false,
         Variant.Type.Int => 0,
-        Variant.Type.Float => 0.0,
         _ => default,
     };
 

@@ -72,13 +72,10 @@ namespace Godot
 
         public static implicit operator Variant(bool v) => new(v);
         public static implicit operator Variant(int v) => new(v);
-        public static implicit operator Variant(uint v) => new(v);
-        public static implicit operator Variant(long v) => new(v);
         public static implicit operator Variant(float v) => new(v);
         public static implicit operator Variant(double v) => new(v);
         public static implicit operator Variant(string v) => new(v);
         public static implicit operator Variant(StringName v) => new(v);
-        public static implicit operator Variant(NodePath v) => new(v);
         public static implicit operator Variant(Vector2 v) => new(v);
         public static implicit operator Variant(Vector2I v) => new(v);
         public static implicit operator Variant(Color v) => new(v);
@@ -86,8 +83,6 @@ namespace Godot
         public static explicit operator bool(Variant v) => v.As<bool>();
         public static explicit operator int(Variant v) => v.As<int>();
         public static explicit operator float(Variant v) => v.As<float>();
-        public static explicit operator double(Variant v) => v.As<double>();
-        public static explicit operator string(Variant v) => v.As<string>();
     }
 
     /// <summary>A method of an object by name; it runs through the script's generated method code.</summary>
