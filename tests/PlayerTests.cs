@@ -155,6 +155,12 @@ public class PlayerTests
         Assert.Equal("falling", platform.State);
         platform.Step(40);
         Assert.Equal(new Vector2(550, 140), platform.Player.Position);
+
+        var lift = new Game(new Vector2(1080, 10));
+        lift.Step(20);
+        lift.Step(5, "move_down");
+        lift.Step(1, "move_down", "jump");
+        Assert.Equal("jumpingfromground", lift.State);
     }
 
     [Fact]
@@ -173,6 +179,15 @@ public class PlayerTests
         jump.Step(5);
         jump.Step(1, "jump");
         jump.StepUntil("jumpingfromground", 20);
+
+        var wall = new Game(new Vector2(80, 140));
+        wall.Step(10, "move_left");
+        wall.Step(1, "move_left", "move_down");
+        Assert.Equal("sliding", wall.State);
+        wall.StepUntil("grounded", 20);
+        wall.Step(20, "move_down");
+        Assert.Equal("crouching", wall.State);
+        Assert.Equal("crouching", wall.Parameter("collision/transition_request").As<string>());
     }
 
     [Fact]
@@ -206,6 +221,13 @@ public class PlayerTests
         Assert.True(game.Player.Position.Y < 130);
         game.Step(1, "jump");
         Assert.Equal("jumpingfromladder", game.State);
+
+        var top = new Game(new Vector2(496, 88));
+        top.Step(1, "move_up");
+        Assert.Equal("ladderclimb", top.State);
+        top.StepUntil("grounded", 60);
+        top.Step(20);
+        Assert.Equal(new Vector2(496, 76), top.Player.Position);
     }
 
     [Fact]

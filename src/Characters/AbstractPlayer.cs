@@ -465,7 +465,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
 
                 // Any non-JamTileMap collider, such as another body, blocks the drop and falls
                 // through to return false.
-                if (collisions.All(collision => collision["collider"].As<JamTileMap>() != null))
+                if (collisions.All(collision => collision["collider"].AsGodotObject() is JamTileMap))
                 {
                     // Only the first collider's map is used to test contacts, so all hits are
                     // assumed to be on that same map.
@@ -945,6 +945,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
                 LadderMountedFrom.Middle => _player._ladderDetector.GetCollisionPoint(),
                 _ => throw new InvalidEnumArgumentException()
             };
+            _mostRecentLadderContact = ladderCollisionPoint;
             float ladderX = ladderTileMap.GetLadderGlobalTopMiddle(ladderCollisionPoint).X;
             // Tween lasts _ladderMountTweenSeconds per tile of horizontal distance: 24 px off on
             // 16 px tiles gives 1.5 tiles, 0.15 s.
@@ -1433,6 +1434,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
 
             _player._animationTree.AnimationFinished -= OnAnimationFinished;
             _player._floorSlideParticles.Emitting = false;
+            _player._slideDuration?.Stop();
         }
 
         /// <inheritdoc />

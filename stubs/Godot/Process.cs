@@ -118,6 +118,7 @@ public class Tween : RefCounted
 
     public void Kill() => _killed = true;
     public double GetTotalElapsedTime() => _elapsed;
+    public bool IsRunning() => !_killed && _tweeners.Count > 0;
 
     /// <summary>Advances the tween; false once it has finished or been killed.</summary>
     internal bool Step(double delta)

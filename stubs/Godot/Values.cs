@@ -53,15 +53,21 @@ namespace Godot
         public static Variant From<T>(T value) => new(value);
         public static Variant CreateFrom<T>(T value) => new(value);
         public T As<T>() => (T)ConvertTo(Obj, typeof(T))!;
+        public GodotObject AsGodotObject() => As<GodotObject>();
         public Collections.Array<T> AsGodotArray<T>() => As<Collections.Array<T>>();
         public T[] AsGodotObjectArray<T>() where T : GodotObject => As<T[]>();
         public override string ToString() => Obj?.ToString() ?? "<null>";
 
-        /// <summary>Converts a held value to the asked type: numbers, enums and names convert, another object gives null.</summary>
+        /// <summary>
+        /// Converts a held value to the asked type: numbers, enums and names convert, an engine object of
+        /// another class throws as a cast does, another object gives null.
+        /// </summary>
         internal static object? ConvertTo(object? o, System.Type type)
         {
             if (o is null) return type.IsValueType && Nullable.GetUnderlyingType(type) == null ? Activator.CreateInstance(type) : null;
             if (type.IsInstanceOfType(o)) return o;
+            if (o is GodotObject && typeof(GodotObject).IsAssignableFrom(type))
+                throw new InvalidCastException($"{o.GetType().Name} is not a {type.Name}.");
             var t = Nullable.GetUnderlyingType(type) ?? type;
             if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(o));
             if (t == typeof(StringName)) return new StringName(o.ToString()!);

@@ -28,8 +28,8 @@ public partial class Obscurer : Node2D
         double baseValue;
 
         // Restarting mid-fade uses the time already spent as the new duration, e.g. reversing 0.5
-        // s into a 2 s fade takes 0.5 s back.
-        if (_currentTween != null)
+        // s into a 2 s fade takes 0.5 s back; after a finished fade the full time is used.
+        if (_currentTween != null && _currentTween.IsRunning())
         {
             baseValue = _currentTween.GetTotalElapsedTime();
             _currentTween.Kill();
