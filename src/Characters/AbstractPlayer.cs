@@ -465,7 +465,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
 
                 // Any non-JamTileMap collider, such as another body, blocks the drop and falls
                 // through to return false.
-                if (collisions.All(collision => collision["collider"].AsGodotObject() is JamTileMap))
+                if (collisions.All(collision => collision["collider"].As<GodotObject>() is JamTileMap))
                 {
                     // Only the first collider's map is used to test contacts, so all hits are
                     // assumed to be on that same map.

@@ -53,7 +53,6 @@ namespace Godot
         public static Variant From<T>(T value) => new(value);
         public static Variant CreateFrom<T>(T value) => new(value);
         public T As<T>() => (T)ConvertTo(Obj, typeof(T))!;
-        public GodotObject AsGodotObject() => As<GodotObject>();
         public Collections.Array<T> AsGodotArray<T>() => As<Collections.Array<T>>();
         public T[] AsGodotObjectArray<T>() where T : GodotObject => As<T[]>();
         public override string ToString() => Obj?.ToString() ?? "<null>";
