@@ -8,7 +8,6 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Array = Godot.Collections.Array;
 
 namespace IxveRo.Characters;
 
@@ -49,7 +48,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
                 {
                     HorizontalFacing.Left => -1,
                     HorizontalFacing.Right => 1,
-                    _ => throw new InvalidEnumArgumentException(nameof(value), (int) value, typeof(HorizontalAlignment))
+                    _ => throw new InvalidEnumArgumentException(nameof(value), (int) value, typeof(HorizontalFacing))
                 }, _flippableElements.Scale.Y);
                 _currentFacing = value;
             }
@@ -396,13 +395,13 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
 
             // Pressing the direction opposite to Facing turns the crouching player around without
             // moving.
-            string temporaryDirectionInput = _player.Facing switch
+            string oppositeFacingInput = _player.Facing switch
             {
                 HorizontalFacing.Left => "move_right",
                 HorizontalFacing.Right => "move_left",
                 _ => throw new InvalidEnumArgumentException()
             };
-            if (Input.IsActionPressed(temporaryDirectionInput))
+            if (Input.IsActionPressed(oppositeFacingInput))
             {
                 _player.FlipFacing();
             }
@@ -448,14 +447,13 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
             if (_player._crouchingCollisionShape.Shape is RectangleShape2D rectShape)
             {
                 Vector2 rectCenter = _player._crouchingCollisionShape.GlobalPosition;
-                // Despite the name this is the bottom-right corner (+Y is down), so the segment
-                // runs along the bottom edge.
-                Vector2 rectTopRight = rectCenter + rectShape.Size / 2;
+                // +Y is down, so the segment runs along the bottom edge.
+                Vector2 rectBottomRight = rectCenter + rectShape.Size / 2;
                 Vector2 rectBottomLeft = rectCenter + new Vector2(-rectShape.Size.X / 2, rectShape.Size.Y / 2);
 
                 PhysicsShapeQueryParameters2D queryParams = new()
                 {
-                    Shape = new SegmentShape2D { A = rectBottomLeft + Vector2.Down, B = rectTopRight + Vector2.Down },
+                    Shape = new SegmentShape2D { A = rectBottomLeft + Vector2.Down, B = rectBottomRight + Vector2.Down },
                     CollisionMask = _player.CollisionMask
                 };
                 PhysicsDirectSpaceState2D spaceState = _player.GetWorld2D().DirectSpaceState;
@@ -937,7 +935,6 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
             _mostRecentTileMap = mountingTileMap;
 
             // Tween to ladder X position over time proportional to tile size.
-            var ladderTileMap = mountingTileMap;
             var ladderCollisionPoint = mountingFrom switch
             {
                 LadderMountedFrom.Below => _player._ladderDetector.GetCollisionPoint(),
@@ -946,7 +943,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
                 _ => throw new InvalidEnumArgumentException()
             };
             _mostRecentLadderContact = ladderCollisionPoint;
-            float ladderX = ladderTileMap.GetLadderGlobalTopMiddle(ladderCollisionPoint).X;
+            float ladderX = mountingTileMap.GetLadderGlobalTopMiddle(ladderCollisionPoint).X;
             // Tween lasts _ladderMountTweenSeconds per tile of horizontal distance: 24 px off on
             // 16 px tiles gives 1.5 tiles, 0.15 s.
             await TweenToLadderX(ladderX, mountingTileMap.TileSet.TileSize.X);
@@ -1183,7 +1180,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
             if (_player._ledgeGrabDetector == null || _player._playerSprite == null) throw new NotReadyException();
 
             Vector2 collisionPoint = _player._ledgeGrabDetector.GetCollisionPoint();
-            Vector2 formerTileCenter = collisionPoint.Round();
+            Vector2 roundedCollisionPoint = collisionPoint.Round();
             Vector2I grabbedTileRelative = Vector2I.Down
                                            + _player.Facing switch
                                            {
@@ -1191,7 +1188,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
                                                HorizontalFacing.Right => Vector2I.Right,
                                                _ => throw new InvalidEnumArgumentException()
                                            };
-            Vector2 grabbedTileVector = formerTileCenter + grabbedTileRelative;
+            Vector2 grabbedTileVector = roundedCollisionPoint + grabbedTileRelative;
             return tileMap.LocalToMap(tileMap.ToLocal(grabbedTileVector));
         }
 
@@ -1231,13 +1228,13 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
 
             // MapToLocal gives the tile centre in the TileMap's local space; ToGlobal below
             // converts only after the corner offset is added.
-            Vector2 globalTileCenter = tileMap.MapToLocal(tileCoords);
+            Vector2 localTileCenter = tileMap.MapToLocal(tileCoords);
             Vector2I tileSize = tileMap.TileSet.TileSize;
             // Integer division: a 16x16 tile gives (8, 8), so an odd size such as 15 gives 7 and
             // the corner is off by half a pixel.
-            Vector2 globalTileCorner = globalTileCenter + (Vector2) (tileSize / 2 * direction);
+            Vector2 localTileCorner = localTileCenter + tileSize / 2 * direction;
 
-            return tileMap.ToGlobal(globalTileCorner);
+            return tileMap.ToGlobal(localTileCorner);
         }
 
         /// <inheritdoc />
@@ -1322,7 +1319,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
                 Shape = shape,
                 Transform = new Transform2D(0, globalPosition)
             };
-            return _player.GetWorld2D().DirectSpaceState.IntersectShape(queryParams, 32).Count == 0;;
+            return _player.GetWorld2D().DirectSpaceState.IntersectShape(queryParams, 32).Count == 0;
         }
 
         /// <summary>
@@ -1345,7 +1342,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
                 HorizontalFacing.Right => Vector2I.Right + Vector2I.Up,
                 _ => throw new InvalidEnumArgumentException()
             };
-            return globalTileCorner + collisionShape.Size / 2 * (Vector2) destinationDirection;
+            return globalTileCorner + collisionShape.Size / 2 * destinationDirection;
         }
     }
 
@@ -1421,8 +1418,7 @@ public partial class AbstractPlayer : StateDrivenCharacterBody2D
                     HorizontalFacing.Right => _player._slideVelocity,
                     _ => throw new InvalidEnumArgumentException()
                 };
-            Vector2 slideVelocity = new(slideVelocityX, _player.Velocity.Y);
-            return slideVelocity;
+            return new Vector2(slideVelocityX, _player.Velocity.Y);
         }
 
         /// <inheritdoc />
