@@ -44,11 +44,11 @@ namespace IxveRo.Scenes.SetPieces
                 _crumbleSound.Play();
                 // Only direct children are released; other child nodes, such as the sound player,
                 // are skipped.
-                foreach (var rigidBody in GetChildren())
+                foreach (var child in GetChildren())
                 {
-                    if (rigidBody is UnfreezableRigidBody unfreezeableRigidBody)
+                    if (child is UnfreezableRigidBody unfreezableRigidBody)
                     {
-                        unfreezeableRigidBody.Unfreeze();
+                        unfreezableRigidBody.Unfreeze();
                     }
                 }
                 EmitSignal(SignalName.Crumbled);
