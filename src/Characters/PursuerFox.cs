@@ -108,7 +108,7 @@ public partial class PursuerFox : StateDrivenCharacterBody2D
         }
 
         // Fires the one-shot node; the matching animation's finish event schedules the next swish.
-        _animationTree.Set("parameters/idle_tail_swish/request", 1);
+        _animationTree.Set("parameters/idle_tail_swish/request", (int) AnimationNodeOneShot.OneShotRequest.Fire);
     }
 
     private void OnCigaretteTimeout()
@@ -118,7 +118,7 @@ public partial class PursuerFox : StateDrivenCharacterBody2D
             throw new NodeNotReadyException();
         }
 
-        _animationTree.Set("parameters/idle_cigarette_shot/request", 1);
+        _animationTree.Set("parameters/idle_cigarette_shot/request", (int) AnimationNodeOneShot.OneShotRequest.Fire);
     }
 
     private void SetNextTailSwish()
@@ -145,7 +145,7 @@ public partial class PursuerFox : StateDrivenCharacterBody2D
     /// The wait is drawn uniformly from [X, Y); for example (2, 4) with a draw of 0.25 gives 2 + 2
     /// × 0.25 = 2.5 seconds.
     /// </summary>
-    private static void SetNextTimer(Timer timer, Godot.Vector2 intervalSeconds, Random random)
+    private static void SetNextTimer(Timer timer, Vector2 intervalSeconds, Random random)
     {
         double interval = intervalSeconds.Y - intervalSeconds.X;
         timer.WaitTime = intervalSeconds.X + interval * random.NextDouble();

@@ -145,8 +145,7 @@ namespace IxveRo.Assets.TileMaps
                 {
                     // The cast assumes the ladder data layer is typed int. A tile with a different
                     // variant type would throw here.
-                    int data = (int)tileData.GetCustomDataByLayerId(_ladderDataLayerIndex.Value);
-                    return data;
+                    return (int)tileData.GetCustomDataByLayerId(_ladderDataLayerIndex.Value);
                 }
 
                 return null;
@@ -243,12 +242,11 @@ namespace IxveRo.Assets.TileMaps
 
         private bool? GetBoolTileData(Vector2I tileCoordinates, int layerIndex, int dataLayerIndex)
         {
-            TileData tileData = GetCellTileData(layerIndex, tileCoordinates); ;
+            TileData tileData = GetCellTileData(layerIndex, tileCoordinates);
             if (tileData is not null)
             {
                 // The cast assumes the custom data layer is typed bool.
-                bool data = (bool)tileData.GetCustomDataByLayerId(dataLayerIndex);
-                return data;
+                return (bool)tileData.GetCustomDataByLayerId(dataLayerIndex);
             }
             return null;
         }

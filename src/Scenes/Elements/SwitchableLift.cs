@@ -1,7 +1,5 @@
 using System;
-using System.Runtime.CompilerServices;
 using Godot;
-using Godot.Collections;
 using IxveRo.Exceptions;
 
 namespace IxveRo.Scenes.Elements;
@@ -16,7 +14,7 @@ public partial class SwitchableLift : Node2D
     [Export] private Switch _startCallSwitch;
     [Export] private Switch _endCallSwitch;
     [Export] private AnimationPlayer _animationPlayer;
-    [Export] private StringName _travelAnimationName = (StringName)"";
+    [Export] private StringName _travelAnimationName = "";
 
     public override void _Ready()
     {

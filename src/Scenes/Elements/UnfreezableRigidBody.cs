@@ -16,7 +16,7 @@ namespace IxveRo.Scenes.Elements
         #endregion
 
         #region Exports, Components, and Dependencies
-        [Export] private Vector2 _unfreezeLinearVelocity = new Vector2(0f, 0f);
+        [Export] private Vector2 _unfreezeLinearVelocity = Vector2.Zero;
         [Export] private float _unfreezeAngularVelocityDegrees = 0f;
 
         [Export] private uint _collisionLayerAfterUnfreeze;

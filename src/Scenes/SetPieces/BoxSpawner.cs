@@ -19,7 +19,7 @@ public partial class BoxSpawner : Node2D
     private Vector2[] _spawnArray;
 
 
-    [Export] private Vector2 _boxLinearVelocity = new(0, 0);
+    [Export] private Vector2 _boxLinearVelocity = Vector2.Zero;
     [Export] private float _boxAngle;
     [Export] private Godot.Collections.Array<Vector2> _spawns = new();
     [Export] private Godot.Collections.Array<Texture2D> _textures = new();

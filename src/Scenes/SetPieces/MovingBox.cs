@@ -4,7 +4,7 @@ namespace IxveRo.Scenes.SetPieces;
 
 public partial class MovingBox : AnimatableBody2D
 {
-    private Vector2 _linearVelocity = new(0, 0);
+    private Vector2 _linearVelocity = Vector2.Zero;
 
     public MovingBox(Vector2 linearVelocity, Texture2D texture, float rotationDegrees, uint collisionLayer, uint collisionMask)
     {
