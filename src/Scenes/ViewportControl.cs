@@ -1,5 +1,4 @@
 using Godot;
-using IxveRo.Extensions;
 using IxveRo.Exceptions;
 
 namespace IxveRo.Scenes;
