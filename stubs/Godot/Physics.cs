@@ -221,7 +221,6 @@ public class Area2D : CollisionObject2D
     public event Action<Node2D> BodyEntered { add => On(SignalName.BodyEntered, value); remove => Off(SignalName.BodyEntered, value); }
     public event Action<Node2D> BodyExited { add => On(SignalName.BodyExited, value); remove => Off(SignalName.BodyExited, value); }
 
-    public bool Monitoring { get; set; } = true;
     private List<Node2D> _bodies = new();
     private List<Area2D> _areas = new();
 
@@ -232,7 +231,7 @@ public class Area2D : CollisionObject2D
     /// <summary>Compares its shapes with the other areas and the solids on its mask.</summary>
     internal void Update()
     {
-        if (!Monitoring || CollisionMask == 0) return;
+        if (CollisionMask == 0) return;
         var boxes = PhysicsServer.ShapeBoxes(this).ToList();
         var previous = _bodies;
         _bodies = PhysicsServer.Solids(GetTree(), CollisionMask).Where(s => boxes.Any(s.Box.Overlaps))
